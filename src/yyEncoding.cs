@@ -36,7 +36,7 @@ namespace gartevo
             }
             if (Encoding_NAME == "UTF-32BE")
             {
-                str_result =Encoding.UTF32;
+                str_result = Encoding.GetEncoding(12001);
             }
             if (Encoding_NAME == "ANSI")
             {
