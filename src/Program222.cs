@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Net;
 using System.Web;
 using System.IO;
+using Microsoft.VisualBasic;
 
 namespace gartevo
 {
@@ -27,7 +28,7 @@ namespace gartevo
                 string urlStr = String.Format("http://www.baidu.com/s?wd={0}&rsv_bp=0&rsv_spt=3&inputT={1}", key,
                                               new Random().Next(90000));//每次都会使用不用的随机数放置在URL后,模拟刷新链接.不用担心因为关键字重复
                 //而被百度合并.
-                dynamic xmlHttp = Activator.CreateInstance(Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP"));//这个对象很重要
+                dynamic xmlHttp = Interaction.CreateObject("MSXML2.ServerXMLHTTP");//这个对象很重要
                 //模拟浏览器
 
                 //调用对象的动态语言成员,这部分不知道是设置什么来着
@@ -94,7 +95,7 @@ namespace gartevo
         public static void Main22(string[] args)
         {
 
-            dynamic relMessage = Activator.CreateInstance(Type.GetTypeFromProgID("Msxml2.XMLHTTP"));
+            dynamic relMessage = Interaction.CreateObject("Msxml2.XMLHTTP");
             relMessage.open("GET", "http://blog.example/demouser", true);
             relMessage.onreadystatechange = new OnReadyStateChange(relMessage, new EventHandler(OnReadyStateChange));
             relMessage.send(null);

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 
 namespace gartevo
 {
@@ -293,7 +294,6 @@ namespace gartevo
         private object 创建XMLHTTP对象(bool Server端)
         {
             dynamic XMLHttpObj = null;
-            Type XMLHttpType = null;
             int conTimeOut = 0;//指示因未建立连接而取消请求前经过的超时时间（以毫秒为单位）。 默认值为 0（没有超时）。 
             int sendTimeout = 0;//指示因未接收到响应而取消请求前经过的超时时间（以毫秒为单位）。 默认值为 0（没有超时）。 
             int receiveTimeout = 120000;//指示因未接收到响应而取消请求前经过的超时时间（以毫秒为单位）。 默认值为 0（没有超时）。 
@@ -304,8 +304,7 @@ namespace gartevo
                   {
                       try
                       { //老的没法管理超时时间所有优先用MSXML2.ServerXMLHTTP write on 2010-7-16
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP.6.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.ServerXMLHTTP.6.0");
                       }
                       catch (Exception )
                       {
@@ -316,8 +315,7 @@ namespace gartevo
                   {
                       try
                       { //老的没法管理超时时间所有优先用MSXML2.ServerXMLHTTP write on 2010-7-16
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP.5.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.ServerXMLHTTP.5.0");
                       }
                       catch (Exception )
                       {
@@ -328,8 +326,7 @@ namespace gartevo
                   {
                       try
                       { //老的没法管理超时时间所有优先用MSXML2.ServerXMLHTTP write on 2010-7-16
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP.4.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.ServerXMLHTTP.4.0");
                       }
                       catch (Exception )
                       {
@@ -340,8 +337,7 @@ namespace gartevo
                   {
                       try
                       { //老的没法管理超时时间所有优先用MSXML2.ServerXMLHTTP write on 2010-7-16
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP.3.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.ServerXMLHTTP.3.0");
                       }
                       catch (Exception )
                       {
@@ -352,8 +348,7 @@ namespace gartevo
                   {
                       try
                       { //老的没法管理超时时间所有优先用MSXML2.ServerXMLHTTP write on 2010-7-16
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.ServerXMLHTTP");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.ServerXMLHTTP");
                       }
                       catch (Exception )
                       {
@@ -361,9 +356,7 @@ namespace gartevo
                       }
                   }
                   // setTimeouts takes four millisecond values: resolve, connect, send and receive.
-                  // The call passes them as connect, send, receive, resolve, so the 60000 and
-                  // 10000 land in different slots than their names suggest. Failure to set them is
-                  // ignored.
+                  // Failure to set them is ignored.
                   if (XMLHttpObj != null)
                   {
                       try
@@ -372,7 +365,7 @@ namespace gartevo
                           sendTimeout = 10000;
                           receiveTimeout = 120000;//指示因未接收到响应而取消请求前经过的超时时间（以毫秒为单位）。 默认值为 0（没有超时）。 
                           resolveTimeout = 60000;
-                          XMLHttpObj.setTimeouts(conTimeOut, sendTimeout,receiveTimeout, resolveTimeout);
+                          XMLHttpObj.setTimeouts(resolveTimeout, conTimeOut, sendTimeout, receiveTimeout);
                       }
                         catch(Exception)
                        {
@@ -385,8 +378,7 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP.6.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP.6.0");
                       }
                       catch (Exception )
                       {
@@ -396,20 +388,7 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP.5.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
-                      }
-                      catch (Exception )
-                      {
-                          
-                      }
-                  }
-                  if (XMLHttpObj == null)
-                  {
-                      try
-                      {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP.4.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP.5.0");
                       }
                       catch (Exception )
                       {
@@ -420,8 +399,7 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP.3.0");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP.4.0");
                       }
                       catch (Exception )
                       {
@@ -432,8 +410,7 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP.2.6");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP.3.0");
                       }
                       catch (Exception )
                       {
@@ -444,8 +421,7 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("MSXML2.XMLHTTP");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP.2.6");
                       }
                       catch (Exception )
                       {
@@ -456,8 +432,18 @@ namespace gartevo
                   {
                       try
                       {
-                          XMLHttpType = Type.GetTypeFromProgID("Microsoft.XMLHTTP");
-                          XMLHttpObj = Activator.CreateInstance(XMLHttpType);
+                          XMLHttpObj = Interaction.CreateObject("MSXML2.XMLHTTP");
+                      }
+                      catch (Exception )
+                      {
+                          
+                      }
+                  }
+                  if (XMLHttpObj == null)
+                  {
+                      try
+                      {
+                          XMLHttpObj = Interaction.CreateObject("Microsoft.XMLHTTP");
                       }
                       catch (Exception )
                       {
