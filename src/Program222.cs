@@ -12,7 +12,7 @@ namespace gartevo
     public class Program222
     {
         //核心下载函数
-        private string 动态XMLHTTP下载Html(string surl, string Referer)
+        public string 动态XMLHTTP下载Html(string surl, string Referer)
         {
 
             String Html = "";
@@ -106,7 +106,7 @@ namespace gartevo
         public static void OnReadyStateChange(object sender, EventArgs e)
         {
             dynamic xmlHttp = sender;
-            if (xmlHttp.readyState == 4 || xmlHttp.status == 200) Console.WriteLine("success" + "\r\n" + xmlHttp.responseText);
+            if (xmlHttp.readyState == 4 && xmlHttp.status == 200) Console.WriteLine("success" + "\r\n" + xmlHttp.responseText);
             else Console.WriteLine("fail");
         }
 
