@@ -79,19 +79,19 @@ namespace MSXML2
             }
             if (m_async)
             {
-                new Thread(() => Run(request, body, false)) { IsBackground = true }.Start();
+                new Thread(() => Run(request, body)) { IsBackground = true }.Start();
             }
             else
             {
-                Run(request, body, true);
+                Run(request, body);
             }
         }
 
-        private void Run(HttpWebRequest request, byte[] body, bool throwOnFailure)
+        private void Run(HttpWebRequest request, byte[] body)
         {
-            HttpWebResponse response = null;
             try
             {
+                HttpWebResponse response;
                 if (body != null && body.Length > 0)
                 {
                     request.ContentLength = body.Length;
@@ -126,7 +126,7 @@ namespace MSXML2
             {
                 // A connection that fails: async, readyState 4 with status 0; sync, send throws.
                 m_status = 0;
-                if (throwOnFailure)
+                if (!m_async)
                     throw;
             }
             ChangeReadyState(4);

@@ -149,11 +149,7 @@ namespace gartevo.Tests
                 download.Close();
                 int ticks = m_ticks;
                 DateTime until = DateTime.Now.AddMilliseconds(500);
-                while (DateTime.Now < until)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(10);
-                }
+                Pump(() => DateTime.Now >= until);
                 Assert.Equal(ticks, m_ticks);
                 Assert.Equal(1, m_arrived);
                 Assert.Equal(0, m_errors);
