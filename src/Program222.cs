@@ -31,14 +31,14 @@ namespace gartevo
                 dynamic xmlHttp = Interaction.CreateObject("MSXML2.ServerXMLHTTP");//这个对象很重要
                 //模拟浏览器
 
+                // The third argument false makes the call synchronous, so readyState can be
+                // checked right after send. Request headers can only be set once it is open.
+                xmlHttp.open("GET", urlStr, false, null, null);//open方法的最后两个参数是UserName,Password这里设置为null
                 //调用对象的动态语言成员,这部分不知道是设置什么来着
                 xmlHttp.setRequestHeader("Content-Type", "text/html"); //设置Content-Type属性
                 xmlHttp.setRequestHeader("Referer", Referer);
                 xmlHttp.setRequestHeader("Cookie",//虽然写什么都可以.但没有Cookie对于XMLHttp来说无法请求
                     "BAIDUID=" + Guid.NewGuid().ToString().ToUpper().Replace("-", "") + ":FG=1");
-                // The third argument false makes the call synchronous, so readyState can be
-                // checked right after send.
-                xmlHttp.open("GET", urlStr, false, null, null);//open方法的最后两个参数是UserName,Password这里设置为null
                 xmlHttp.send("");//发请求.因为是GET请求.所以发送的参数是""
                 //发送请求后.如果请求结束.那么返回状态码4
                 if (xmlHttp.readyState == 4)

@@ -257,7 +257,7 @@ namespace gartevo
         {
             get
             {
-                return (string)(m_xmlDown.GetAllResponseHeaders);
+                return (string)(m_xmlDown.GetAllResponseHeaders());
             }
         }
 
@@ -551,7 +551,13 @@ namespace gartevo
                         }
                         catch (Exception )
                         {
-                      
+                            // The file was not saved, so this ends as an error, not as arrived.
+                            if (OnDateErr != null)
+                            {
+                                OnDateErr(this, e);
+                            }
+                            m_DownOK = true;
+                            return;
                         }
                    }
                    else

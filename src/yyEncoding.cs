@@ -114,7 +114,7 @@ namespace gartevo
             {
                 if (sample_byte_old[0] == 0xef && sample_byte_old[1] == 0xbb && sample_byte_old[2] == 0xbf)
                     reVal = System.Text.Encoding.UTF8;
-                if (sample_byte_old[0] == 0xfe && sample_byte_old[1] == 0xff && sample_byte_old[2] == 0x00)
+                if (sample_byte_old[0] == 0xfe && sample_byte_old[1] == 0xff)
                     reVal = System.Text.Encoding.BigEndianUnicode;
                 if (sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old[2] == 0x41)
                     reVal = System.Text.Encoding.Unicode;
@@ -150,9 +150,9 @@ namespace gartevo
             {
                 if (reVal == Encoding.Default && sample_byte_old.Length >= 2 && sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old.Length < 4) reVal = Encoding.Unicode;
             }
-           // IsUTF8Bytes returns true for an empty sample and for pure ASCII, so both end as UTF-8
-           // rather than ANSI. ANSI remains only when both UTF-8 tests and the zero-byte
-           // heuristics fail.
+           // IsUTF8Bytes returns true for an empty sample and for ASCII with no zero byte, so both
+           // end as UTF-8 rather than ANSI. ANSI remains only when both UTF-8 tests and the
+           // zero-byte heuristics fail.
            if (reVal == Encoding.Default  )
               {
                  // The || short-circuits, so utf8_probability runs only after the strict check
@@ -185,6 +185,11 @@ namespace gartevo
                 curByte = data[i];
                 if (charByteCounter == 1)
                 {
+                    // A zero byte is not text, while UTF-16 has one in each ASCII character.
+                    if (curByte == 0)
+                    {
+                        return false;
+                    }
                     if (curByte >= 0x80)
                     {
                         //判断当前
@@ -211,9 +216,8 @@ namespace gartevo
             }
             if (charByteCounter > 1)
             {
-                // Reached when the data ends inside a multi-byte sequence. 文件2编码类型 catches it and
-                // returns an empty label.
-                throw new Exception("非预期的byte格式");
+                // Reached when the data ends inside a multi-byte sequence.
+                return false;
             }
             return true;
         }

@@ -42,8 +42,11 @@ namespace MSXML2
             m_readyState = 1;
         }
 
+        // As in MSXML, headers can only be set between open and send.
         public void setRequestHeader(string bstrHeader, string bstrValue)
         {
+            if (m_readyState != 1)
+                throw new InvalidOperationException("setRequestHeader needs open first");
             m_headers.Add(new KeyValuePair<string, string>(bstrHeader, bstrValue));
         }
 
@@ -224,20 +227,17 @@ namespace MSXML2
             return m_responseHeaders[bstrHeader];
         }
 
-        public string GetAllResponseHeaders
+        public string GetAllResponseHeaders()
         {
-            get
+            var all = new StringBuilder();
+            if (m_responseHeaders != null)
             {
-                var all = new StringBuilder();
-                if (m_responseHeaders != null)
+                foreach (string name in m_responseHeaders.AllKeys)
                 {
-                    foreach (string name in m_responseHeaders.AllKeys)
-                    {
-                        all.Append(name + ": " + m_responseHeaders[name] + "\r\n");
-                    }
+                    all.Append(name + ": " + m_responseHeaders[name] + "\r\n");
                 }
-                return all.ToString();
             }
+            return all.ToString();
         }
     }
 

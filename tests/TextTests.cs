@@ -28,6 +28,9 @@ namespace gartevo.Tests
                 Assert.Equal("ANSI", detect(Encoding.GetEncoding(936).GetBytes("中文字符和汉字")));
                 Assert.Equal("Unicode", detect(Concat(new byte[] { 0xFF, 0xFE }, Encoding.Unicode.GetBytes("Abc"))));
                 Assert.Equal("UnicodeBIG", detect(Concat(new byte[] { 0xFE, 0xFF }, Encoding.BigEndianUnicode.GetBytes("Abc"))));
+                Assert.Equal("UnicodeBIG", detect(Concat(new byte[] { 0xFE, 0xFF }, Encoding.BigEndianUnicode.GetBytes("中文"))));
+                Assert.Equal("Unicode", detect(Encoding.Unicode.GetBytes("plain text")));
+                Assert.Equal("UnicodeBIG", detect(Encoding.BigEndianUnicode.GetBytes("plain text")));
                 Assert.Equal("UTF-32", detect(Concat(new byte[] { 0xFF, 0xFE, 0, 0 }, Encoding.UTF32.GetBytes("Abc"))));
                 Assert.Equal("UTF-32BE", detect(Concat(new byte[] { 0, 0, 0xFE, 0xFF }, ascii)));
                 Assert.Equal("", yyEncoding.文件2编码类型(Path.Combine(dir, "missing.txt")));

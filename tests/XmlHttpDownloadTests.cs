@@ -77,6 +77,13 @@ namespace gartevo.Tests
 
                     Assert.Equal(1, m_arrived);
                     Assert.Equal(body, File.ReadAllBytes(path));
+
+                    // A folder that is not there: nothing is saved, so it is an error.
+                    download.Open("GET", server.Url("/a.zip"), Path.Combine(path + ".missing", "a.zip"));
+                    download.Send();
+                    Pump(() => download.DownOK);
+                    Assert.Equal(1, m_arrived);
+                    Assert.Equal(1, m_errors);
                 }
             }
             finally
