@@ -78,7 +78,7 @@ namespace gartevo
             }
         }
 
-        private bool m_Sync = true;
+        private bool m_Async = true;
 
         private string m_SaveFile="";
     	
@@ -542,9 +542,7 @@ namespace gartevo
                             {
                                 FileStream stream =	new FileStream(m_SaveFile, System.IO.FileMode.CreateNew);
                                 BinaryWriter writer =	new BinaryWriter(stream);
-                                object responseBody = m_xmlDown.responseBody;
-                                byte[] responseData = (byte[])responseBody;
-                                writer.Write(responseData);
+                                writer.Write((byte[])m_xmlDown.responseBody);
                                 writer.Close();
                                 stream.Close();
                             }
@@ -623,17 +621,17 @@ namespace gartevo
 
         /// <summary>
         /// Each Open creates a fresh COM object and discards the previous one without calling
-        /// abort. m_Sync is always true, and it is passed as open's async flag, so send returns
+        /// abort. m_Async is always true, and it is passed as open's async flag, so send returns
         /// immediately and completion is picked up by the timer.
         /// </summary>
         public void Open(string method,string url,string sSavePath)
         {
             m_DownOK = false;
             m_url = url;
-            m_Sync = true;
+            m_Async = true;
             m_SaveFile = sSavePath;
             m_xmlDown = 创建XMLHTTP对象(false);
-            m_xmlDown.open(method, m_url,m_Sync);
+            m_xmlDown.open(method, m_url,m_Async);
         }
 
         /// <summary>
@@ -644,9 +642,9 @@ namespace gartevo
         {
             m_DownOK = false;
             m_url = url;
-            m_Sync = true;
+            m_Async = true;
             m_xmlDown = 创建XMLHTTP对象(false);
-            m_xmlDown.open(method, m_url, m_Sync);
+            m_xmlDown.open(method, m_url, m_Async);
         }
 
         public void SetRequestHeader(string Header, string Value)
@@ -660,14 +658,14 @@ namespace gartevo
         /// </summary>
         public void Send(string txt)
         {
-            timer1.Enabled = m_Sync;
+            timer1.Enabled = m_Async;
             m_StartTime = DateTime.Now.Ticks;
             m_xmlDown.send(txt);
         }
 
         public void Send()
         {
-            timer1.Enabled = m_Sync;
+            timer1.Enabled = m_Async;
             m_StartTime = DateTime.Now.Ticks;
             m_xmlDown.send();
         }
