@@ -12,7 +12,7 @@ namespace gartevo
     public class Program222
     {
         //核心下载函数
-        public string 动态XMLHTTP下载Html(string surl, string Referer)
+        public string 动态XMLHTTP下载Html(string keyword, string Referer)
         {
 
             String Html = "";
@@ -22,7 +22,7 @@ namespace gartevo
 
                 // The keyword is percent-encoded as GB2312 bytes to match the charset the page is
                 // decoded with below.
-                string key = HttpUtility.UrlEncode(surl, GB2312);
+                string key = HttpUtility.UrlEncode(keyword, GB2312);
                 //字符集转换为GB2312
 
                 string urlStr = String.Format("http://www.baidu.com/s?wd={0}&rsv_bp=0&rsv_spt=3&inputT={1}", key,
@@ -67,7 +67,7 @@ namespace gartevo
         public string ADODBStreamObj2Txt(object ob, string charset)
         {
             //用于把二进制转换为文字的
-            string functionReturnValue = "";
+            string result = "";
             try
             {
                 var stmObj = new ADODB.Stream();
@@ -82,7 +82,7 @@ namespace gartevo
                 stmObj.Type = ADODB.StreamTypeEnum.adTypeText;
                 stmObj.Charset = charset;
                 // -1 reads the whole stream as text in the given charset.
-                functionReturnValue = stmObj.ReadText(-1);
+                result = stmObj.ReadText(-1);
                 stmObj.Close();
                 stmObj = null;
             }
@@ -90,15 +90,15 @@ namespace gartevo
             {
             }
             // This returns an empty string when any step above throws.
-            return functionReturnValue;
+            return result;
         }
         public static void Main22(string[] args)
         {
 
-            dynamic relMessage = Interaction.CreateObject("Msxml2.XMLHTTP");
-            relMessage.open("GET", "http://blog.example/demouser", true);
-            relMessage.onreadystatechange = new OnReadyStateChange(relMessage, new EventHandler(OnReadyStateChange));
-            relMessage.send(null);
+            dynamic xmlHttp = Interaction.CreateObject("Msxml2.XMLHTTP");
+            xmlHttp.open("GET", "http://blog.example/demouser", true);
+            xmlHttp.onreadystatechange = new OnReadyStateChange(xmlHttp, new EventHandler(OnReadyStateChange));
+            xmlHttp.send(null);
             // This keeps the process alive while the asynchronous request's callback runs.
             Console.ReadKey(false);
         }
