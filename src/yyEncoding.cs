@@ -13,36 +13,36 @@ namespace gartevo
         /// </summary>
         public static Encoding 编码名称2类型(string Encoding_NAME)
         {
-            Encoding str_result = Encoding.Default;
+            Encoding encoding_result = Encoding.Default;
             if (Encoding_NAME == "UnicodeBIG")
             {
-                str_result = Encoding.BigEndianUnicode;
+                encoding_result = Encoding.BigEndianUnicode;
             }
             if (Encoding_NAME == "Unicode")
             {
-                str_result = Encoding.Unicode;
+                encoding_result = Encoding.Unicode;
             }
             if (Encoding_NAME == "UTF-8")
             {
-                str_result = Encoding.UTF8;
+                encoding_result = Encoding.UTF8;
             }
             if (Encoding_NAME == "UTF-7")
             {
-                str_result = Encoding.UTF7;
+                encoding_result = Encoding.UTF7;
             }
             if (Encoding_NAME == "UTF-32")
             {
-                str_result = Encoding.UTF32;
+                encoding_result = Encoding.UTF32;
             }
             if (Encoding_NAME == "UTF-32BE")
             {
-                str_result = Encoding.GetEncoding(12001);
+                encoding_result = Encoding.GetEncoding(12001);
             }
             if (Encoding_NAME == "ANSI")
             {
-                str_result = Encoding.Default;
+                encoding_result = Encoding.Default;
             }
-            return str_result;
+            return encoding_result;
         }
         //得到指定文件的编码类型
         public static string 文件2编码类型(string FILE_NAME)
@@ -102,53 +102,53 @@ namespace gartevo
 	      // A length above int.MaxValue fails the parse and leaves Len_All at 0. No bytes are then
 	      // read, and the empty-sample path below applies.
 	      int.TryParse(fs.Length.ToString(),out Len_All);
-	      byte[] sample_byte_old =  r.ReadBytes(Len_All);
+	      byte[] sample_bytes =  r.ReadBytes(Len_All);
            
            r.Close();
  
-              if (sample_byte_old==null) return reVal;
+              if (sample_bytes==null) return reVal;
             // Later tests here overwrite earlier ones. Any match moves reVal off Default, which
             // skips the four-byte marks below. FF FE 00 matches nothing here, so it falls through
             // to the UTF-32 test.
-            if (reVal == Encoding.Default & (sample_byte_old.Length >= 3))
+            if (reVal == Encoding.Default & (sample_bytes.Length >= 3))
             {
-                if (sample_byte_old[0] == 0xef && sample_byte_old[1] == 0xbb && sample_byte_old[2] == 0xbf)
+                if (sample_bytes[0] == 0xef && sample_bytes[1] == 0xbb && sample_bytes[2] == 0xbf)
                     reVal = System.Text.Encoding.UTF8;
-                if (sample_byte_old[0] == 0xfe && sample_byte_old[1] == 0xff)
+                if (sample_bytes[0] == 0xfe && sample_bytes[1] == 0xff)
                     reVal = System.Text.Encoding.BigEndianUnicode;
-                if (sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old[2] == 0x41)
+                if (sample_bytes[0] == 0xff && sample_bytes[1] == 0xfe && sample_bytes[2] == 0x41)
                     reVal = System.Text.Encoding.Unicode;
-                if (sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old[2] != 0x00)
+                if (sample_bytes[0] == 0xff && sample_bytes[1] == 0xfe && sample_bytes[2] != 0x00)
                     reVal = System.Text.Encoding.Unicode; 
-                if (sample_byte_old[0] == 0x2b && sample_byte_old[1] == 0x2f && sample_byte_old[2] == 0x76)
+                if (sample_bytes[0] == 0x2b && sample_bytes[1] == 0x2f && sample_bytes[2] == 0x76)
                     reVal = System.Text.Encoding.UTF7;
             }
                 else
                   {
                       // Only reached for samples shorter than three bytes, so this tests a bare
                       // two-byte mark.
-                      if (reVal == Encoding.Default && sample_byte_old.Length >= 2 && sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old.Length < 4) reVal = Encoding.Unicode;
+                      if (reVal == Encoding.Default && sample_bytes.Length >= 2 && sample_bytes[0] == 0xff && sample_bytes[1] == 0xfe && sample_bytes.Length < 4) reVal = Encoding.Unicode;
  
-                      if (reVal == Encoding.Default && sample_byte_old.Length >= 2 && sample_byte_old[0] == 0xfe && sample_byte_old[1] == 0xff) reVal = Encoding.BigEndianUnicode;
+                      if (reVal == Encoding.Default && sample_bytes.Length >= 2 && sample_bytes[0] == 0xfe && sample_bytes[1] == 0xff) reVal = Encoding.BigEndianUnicode;
                   }
-               if (reVal == Encoding.Default & (sample_byte_old.Length >= 4))
+               if (reVal == Encoding.Default & (sample_bytes.Length >= 4))
              {
  
  
-                if (sample_byte_old[0] == 0xFF && sample_byte_old[1] == 0xFE && sample_byte_old[2] == 0x00 && sample_byte_old[3] == 0x00)
+                if (sample_bytes[0] == 0xFF && sample_bytes[1] == 0xFE && sample_bytes[2] == 0x00 && sample_bytes[3] == 0x00)
                      reVal = System.Text.Encoding.UTF32;
-                if (sample_byte_old[0] == 0xFF && sample_byte_old[1] == 0xFE && sample_byte_old[3] != 0x00)
+                if (sample_bytes[0] == 0xFF && sample_bytes[1] == 0xFE && sample_bytes[3] != 0x00)
                     reVal = System.Text.Encoding.Unicode;
-                if (sample_byte_old[0] == 0x00 && sample_byte_old[1] == 0x00 && sample_byte_old[2] == 0xfe && sample_byte_old[3] == 0xff)
+                if (sample_bytes[0] == 0x00 && sample_bytes[1] == 0x00 && sample_bytes[2] == 0xfe && sample_bytes[3] == 0xff)
                     reVal = System.Text.Encoding.UTF32;            
                 // These are the same bytes as the test above. Being later, this assignment
                 // decides, so 00 00 FE FF yields code page 12001.
-                if (sample_byte_old[0] == 0x0 && sample_byte_old[1] == 0x0 && sample_byte_old[2] == 0xfe && sample_byte_old[3] == 0xff)
+                if (sample_bytes[0] == 0x0 && sample_bytes[1] == 0x0 && sample_bytes[2] == 0xfe && sample_bytes[3] == 0xff)
                     reVal = System.Text.Encoding.GetEncoding(12001);
              }
            else
             {
-                if (reVal == Encoding.Default && sample_byte_old.Length >= 2 && sample_byte_old[0] == 0xff && sample_byte_old[1] == 0xfe && sample_byte_old.Length < 4) reVal = Encoding.Unicode;
+                if (reVal == Encoding.Default && sample_bytes.Length >= 2 && sample_bytes[0] == 0xff && sample_bytes[1] == 0xfe && sample_bytes.Length < 4) reVal = Encoding.Unicode;
             }
            // IsUTF8Bytes returns true for an empty sample and for ASCII with no zero byte, so both
            // end as UTF-8 rather than ANSI. ANSI remains only when both UTF-8 tests and the
@@ -157,7 +157,7 @@ namespace gartevo
               {
                  // The || short-circuits, so utf8_probability runs only after the strict check
                  // said no. This lets text with a few malformed sequences still count as UTF-8.
-                 if (IsUTF8Bytes(sample_byte_old) || (utf8_probability(sample_byte_old) != 0))
+                 if (IsUTF8Bytes(sample_bytes) || (utf8_probability(sample_bytes) != 0))
                        reVal = System.Text.Encoding.UTF8;
              }
  
@@ -165,7 +165,7 @@ namespace gartevo
               if (reVal == Encoding.Default  )
               {
                    Encoding enc = null;
-                   enc = DetectUnicodeInByteSampleByHeuristics(sample_byte_old);
+                   enc = DetectUnicodeInByteSampleByHeuristics(sample_bytes);
                    if (enc != null) reVal = enc;
               }
  
