@@ -164,8 +164,7 @@ namespace gartevo
  
               if (reVal == Encoding.Default  )
               {
-                   Encoding enc = null;
-                   enc = DetectUnicodeInByteSampleByHeuristics(sample_bytes);
+                   Encoding enc = DetectUnicodeInByteSampleByHeuristics(sample_bytes);
                    if (enc != null) reVal = enc;
               }
  
@@ -236,16 +235,16 @@ namespace gartevo
             {
  
                 // The mask keeps the byte unchanged only below 0x80.
-                if ((rawtext[i] & (char)0x7F) == rawtext[i]) // One byte 
+                if ((rawtext[i] & 0x7F) == rawtext[i]) // One byte 
                 {
                     asciibytes++;
                     // Ignore ASCII, can throw off count 
                 }
                 else
                 {
-                    int tmp = Convert.ToInt16(rawtext[i]);
-                    int tmp2 = Convert.ToInt16(rawtext[i + 1]);
-                    int tmp3 = Convert.ToInt16(rawtext[i + 2]);
+                    int tmp = rawtext[i];
+                    int tmp2 = rawtext[i + 1];
+                    int tmp3 = rawtext[i + 2];
                     // Two bytes 
  
                     if ((0xC0 <= tmp && tmp <= 0xDF) && (i + 1 < rawtextlen) && (0x80 <= tmp2 && tmp2 <= 0xBF))
